@@ -82,7 +82,9 @@ namespace LocalGramSetup
 
             if (UninstallRequested(args))
             {
-                string dir = InstallDirFromRegistry();
+                // An uninstaller that sits in an install removes that install; a copy elsewhere
+                // removes the one the registry names.
+                string dir = File.Exists(AppExe(ParentOfSelf())) ? ParentOfSelf() : InstallDirFromRegistry();
                 if (string.IsNullOrEmpty(dir)) dir = ParentOfSelf();
 
                 // A silent uninstall keeps the data unless --wipe-data is given, the same default
@@ -918,7 +920,9 @@ namespace LocalGramSetup
             lines.Add("rd /q \"" + dir + "\"");
             // The script deletes itself last.
             lines.Add("del /q \"" + script + "\"");
-            File.WriteAllLines(script, lines.ToArray());
+            // cmd reads a script in the OEM code page, so the paths are written in it too.
+            File.WriteAllLines(script, lines.ToArray(),
+                System.Text.Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
             {
                 UseShellExecute = false,

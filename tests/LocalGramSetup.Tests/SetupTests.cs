@@ -112,9 +112,16 @@ namespace LocalGramSetup.Tests
         public void SilentUninstallWithWipeDataKeepsNothingAndRemovesTheFolder()
         {
             InstallWithData();
+            // A later install, whose folder name is not ASCII, takes the registry entry.
+            string other = Path.Combine(_home, "Zoë");
+            Assert.Equal(0, Run(SetupExe, "--silent", "--dir=" + other).Item1);
             Assert.Equal(0, Run(Uninstaller, "--silent", "--wipe-data").Item1);
             Assert.True(WaitFor(() => !Directory.Exists(Install)), "the folder stayed");
             Assert.False(Directory.Exists(Path.Combine(LocalAppData, "LocalGram", "data-kept")));
+            Assert.Equal(other, RegistryValue(UninstallKey, "InstallLocation"));
+
+            Assert.Equal(0, Run(Path.Combine(other, "uninstall.exe"), "--silent", "--wipe-data").Item1);
+            Assert.True(WaitFor(() => !Directory.Exists(other)), "the folder named in the registry stayed");
         }
 
         [Fact]
